@@ -9,7 +9,7 @@ namespace DualWieldCore
         [HarmonyPatch(typeof(Skills), "Awake"), HarmonyPostfix]
         private static void Register(List<Skills.SkillDef> ___m_skills)
         {
-            if (!___m_skills.Exists(definition => definition.m_skill == CoreSkill.Identifier))
+            if (!___m_skills.Exists(definition => definition.m_skill == CoreSkill.Type))
             {
                 ___m_skills.Add(CoreSkill.Definition);
             }
@@ -18,7 +18,7 @@ namespace DualWieldCore
         [HarmonyPatch(typeof(Skills), "GetSkillDef"), HarmonyPrefix]
         private static bool Definition(Skills.SkillType type, ref Skills.SkillDef __result)
         {
-            if (type != CoreSkill.Identifier) return true;
+            if (type != CoreSkill.Type) return true;
             __result = CoreSkill.Definition;
             return false;
         }
@@ -26,7 +26,7 @@ namespace DualWieldCore
         [HarmonyPatch(typeof(Skills), "IsSkillValid"), HarmonyPostfix]
         private static void Valid(Skills.SkillType type, ref bool __result)
         {
-            if (type == CoreSkill.Identifier)
+            if (type == CoreSkill.Type)
             {
                 __result = true;
             }
