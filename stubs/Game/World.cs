@@ -40,33 +40,23 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
 }
 
-public class InventoryGui : MonoBehaviour
+/// <summary>
+/// A screen that stops a hand swap while open; each screen type has its own flag.
+/// </summary>
+public class Screen<T> : MonoBehaviour
 {
     public static bool m_visible;
 
     public static bool IsVisible() { return m_visible; }
 }
 
-public class Menu : MonoBehaviour
-{
-    public static bool m_visible;
+public class InventoryGui : Screen<InventoryGui> { }
 
-    public static bool IsVisible() { return m_visible; }
-}
+public class Menu : Screen<Menu> { }
 
-public class Console : MonoBehaviour
-{
-    public static bool m_visible;
+public class Console : Screen<Console> { }
 
-    public static bool IsVisible() { return m_visible; }
-}
-
-public class TextInput : MonoBehaviour
-{
-    public static bool m_visible;
-
-    public static bool IsVisible() { return m_visible; }
-}
+public class TextInput : Screen<TextInput> { }
 
 public class Chat : MonoBehaviour
 {
