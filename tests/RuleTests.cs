@@ -9,8 +9,6 @@ using Xunit;
 
 public class RuleTests
 {
-    private static readonly Skills.SkillType Dual = (Skills.SkillType)1846298701;
-
     private static bool Throw() { throw new MissingMethodException("Attack", "Start"); }
 
     /// <summary>
@@ -155,10 +153,10 @@ public class RuleTests
         try
         {
             skills.RaiseSkill(Skills.SkillType.Blocking, 1f);
-            Assert.Equal(0f, skills.GetSkillFactor(Dual));
+            Assert.Equal(0f, skills.GetSkillFactor(CoreSkill.Type));
             skills.RaiseSkill(Skills.SkillType.Axes, 1f);
             skills.RaiseSkill(Skills.SkillType.Axes, 1f);
-            Assert.Equal(.01f, skills.GetSkillFactor(Dual), 4);
+            Assert.Equal(.01f, skills.GetSkillFactor(CoreSkill.Type), 4);
         }
         finally { CombatPatches.Resolving = null; }
     }
