@@ -126,12 +126,12 @@ namespace DualWieldCore
             __state = context;
             // Any knife picks the knife animations, and two swords on secondary pick dualaxes3;
             // for example, a knife and an axe on secondary give dual_knives_secondary.
-            var smithing = context.Main.m_shared.m_skillType == Skills.SkillType.Knives ||
+            var usesKnives = context.Main.m_shared.m_skillType == Skills.SkillType.Knives ||
                 context.Offhand.m_shared.m_skillType == Skills.SkillType.Knives;
             var swords = context.Main.m_shared.m_skillType == Skills.SkillType.Swords &&
                 context.Offhand.m_shared.m_skillType == Skills.SkillType.Swords;
             __instance.m_attackAnimation = secondary && swords ? "dualaxes3" :
-                (smithing ? "dual_knives" : "dualaxes") + (secondary ? "_secondary" : "");
+                (usesKnives ? "dual_knives" : "dualaxes") + (secondary ? "_secondary" : "");
             __instance.m_attackChainLevels = secondary ? 1 : 4;
             __instance.m_attackRandomAnimations = 0;
             // Keep the driver resource-free; each runtime copy owns exact cost.
