@@ -19,7 +19,7 @@ namespace DualWieldCore
             Stamina = CombatBalance.ResourceCost(runtime.m_attackStamina, pairAttack.m_attackStamina, Plugin.CostMultiplier.Value);
             Eitr = CombatBalance.ResourceCost(runtime.m_attackEitr, pairAttack.m_attackEitr, Plugin.CostMultiplier.Value);
             DamageScale = CombatBalance.DamageScale(Plugin.DamageMultiplier.Value,
-                player.GetSkillFactor((Skills.SkillType)1846298701) * 100f, Plugin.MaxSkillBonus.Value);
+                player.GetSkillFactor(CoreSkill.Type) * 100f, Plugin.MaxSkillBonus.Value);
             Experience = CombatBalance.FiniteRange(Plugin.ExperienceMultiplier.Value, 1f, 0f, 5f);
 
             bool usesKnives = main.m_shared.m_skillType == Skills.SkillType.Knives ||
