@@ -201,7 +201,7 @@ namespace DualWieldCore
             if (hand.Attempted || (index == 1 && !context.Right.Attempted)) return;
             hand.Attempted = true;
             if (hand.Weapon.m_shared.m_useDurability && hand.Weapon.m_durability <= 0f) return;
-            var cost = HandRuntime.Cost(hand);
+            var cost = HandRuntime.StaminaCost(hand);
             // The tiny margin means a cost exactly equal to the current stamina is refused.
             if (!context.Player.HaveStamina(cost + .0001f)) return;
             context.Player.UseStamina(cost);

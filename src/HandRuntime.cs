@@ -32,7 +32,7 @@ namespace DualWieldCore
         /// <summary>
         /// Negative costs are clamped to zero.
         /// </summary>
-        internal static float Cost(HandAttack hand)
+        internal static float StaminaCost(HandAttack hand)
         { return Math.Max(0f, Convert.ToSingle(Stamina.Invoke(hand.Runtime, new object[0]))); }
 
         internal static float HealthCost(HandAttack hand)
