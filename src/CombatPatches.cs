@@ -345,7 +345,7 @@ namespace DualWieldCore
         internal readonly AttackContext Pair;
         internal readonly HandAttack Hand;
         internal StrikeScope(AttackContext pair, HandAttack hand) { Pair = pair; Hand = hand; }
-        internal ItemData Main { get { return Hand.Weapon; } }
+        internal ItemData Weapon { get { return Hand.Weapon; } }
     }
 
     /// <summary>
