@@ -91,7 +91,5 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { source = sourceName; }
 
         public void LogError(object data) { Console.WriteLine("[Error  :" + source + "] " + data); }
-
-        public void LogInfo(object data) { Console.WriteLine("[Info   :" + source + "] " + data); }
     }
 }

@@ -37,7 +37,7 @@ public class ZSyncAnimation : MonoBehaviour { }
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 }
 
 /// <summary>
